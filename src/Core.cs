@@ -4,6 +4,8 @@ using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Combat;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(GorePlus.Core), "Gore+", "1.1.0", "Alex Marlow")]
+
 namespace GorePlus;
 
 public class Core : MelonMod
