@@ -56,12 +56,15 @@ namespace MelonLoader
         public string Identifier { get; internal set; }
         public string Description { get; internal set; }
         internal abstract object Boxed { get; }
+        public abstract void ResetToDefault();
     }
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
+        public T DefaultValue { get; internal set; }
         internal override object Boxed => Value;
+        public override void ResetToDefault() => Value = DefaultValue;
     }
 
     public sealed class MelonPreferences_Category
@@ -73,7 +76,7 @@ namespace MelonLoader
         /// <summary>The entry takes the value the file already holds for it, else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value, DefaultValue = default_value };
             TomlTable stored = MelonPreferences.Stored(Identifier);
             if (stored != null && stored.TryGetValue(identifier, out TomlValue v))
             {
