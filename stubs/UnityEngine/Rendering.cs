@@ -56,7 +56,9 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         private readonly Dictionary<int, float> _weights = new();
-        public Il2CppReferenceArray<Transform> bones { get; set; } = new Il2CppReferenceArray<Transform>(0);
+        private Transform[] _bones = new Transform[0];
+        /// <summary>As in the engine, a fresh copy each time: changing it changes nothing until it is set back.</summary>
+        public Il2CppReferenceArray<Transform> bones { get => new(_bones); set => _bones = value.ToArray(); }
         public Transform rootBone { get; set; }
         public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
