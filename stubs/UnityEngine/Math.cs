@@ -176,6 +176,7 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
 
         /// <summary>2D gradient noise in 0..1, smooth and repeating every 256 units.</summary>
         public static float PerlinNoise(float x, float y)
