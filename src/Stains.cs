@@ -222,15 +222,8 @@ internal static class Stains
         }
     }
 
-    /// <summary>True for a collider of the NPC itself: under its PuppetMaster or one of its muscles' bones.</summary>
-    private static bool IsPartOf(Transform t, PuppetMaster pm)
-    {
-        if (pm == null) return false;
-        if (t.IsChildOf(pm.transform)) return true;
-        foreach (Muscle m in pm.muscles)
-            if (m != null && m.transform != null && t.IsChildOf(m.transform)) return true;
-        return false;
-    }
+    /// <summary>True for a collider of the NPC itself, under its PuppetMaster.</summary>
+    private static bool IsPartOf(Transform t, PuppetMaster pm) => pm != null && t.IsChildOf(pm.transform);
 
     /// <summary>A flattened blood disc on the parent, facing along normal; the body's oldest mark goes past the cap.</summary>
     private static void Mark(Transform parent, Vector3 pos, Vector3 normal, float size)

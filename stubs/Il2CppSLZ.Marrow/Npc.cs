@@ -1,5 +1,5 @@
 // Stand-in for the game's spawnable humanoid NPC (game content): an AI root with pool and entity
-// parts, a puppet of 16 muscles on box-collider ragdoll bones, and a skinned body with a LOD1 copy.
+// parts, a puppet of 16 muscles on box-collider ragdoll bones under it, and a skinned body with a LOD1 copy.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow.AI;
@@ -63,7 +63,7 @@ namespace Il2CppSLZ.Marrow
                 var b = Bones[i];
                 children[i] = new List<int>();
                 var bone = new GameObject(b.name);
-                Transform parent = b.parent < 0 ? root.transform : muscles[b.parent].transform;
+                Transform parent = b.parent < 0 ? rig.transform : muscles[b.parent].transform;
                 bone.transform.SetParent(parent, false);
                 bone.transform.localPosition = b.parent < 0 ? b.pos : b.pos - Bones[b.parent].pos;
 
