@@ -53,24 +53,18 @@ internal static class Blood
     private static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
     private static readonly Color Dark = new Color(0.3f, 0.01f, 0.012f);
 
-    /// <summary>Shaders tried in order for the fallback material, as Flesh tries them.</summary>
-    private static readonly string[] ShaderCandidates =
-    {
-        "Universal Render Pipeline/Lit",
-        "Universal Render Pipeline/Simple Lit",
-        "Universal Render Pipeline/Unlit",
-        "Sprites/Default",
-    };
-
-    /// <summary>Flesh's lit blood once the NPC shader is in use, else a plain dark red one; null with no shader.</summary>
-    private static Material Mat
+    /// <summary>
+    /// Flesh's lit blood once the NPC shader is in use, else a plain dark red one made from Flesh's shaders;
+    /// null with no shader. Stains' marks and drips use it too.
+    /// </summary>
+    internal static Material Mat
     {
         get
         {
             Material lit = Flesh.BloodMat;
             if (lit != null) return lit;
             if (_fallback != null) return _fallback;
-            foreach (string name in ShaderCandidates)
+            foreach (string name in Flesh.ShaderCandidates)
             {
                 Shader shader = Shader.Find(name);
                 if (shader == null) continue;

@@ -15,7 +15,7 @@ internal static class Flesh
     private static bool _hasLit;
 
     /// <summary>Shaders tried in order for the fallback flesh and bone materials.</summary>
-    private static readonly string[] ShaderCandidates =
+    internal static readonly string[] ShaderCandidates =
     {
         "Universal Render Pipeline/Lit",
         "Universal Render Pipeline/Simple Lit",

@@ -38,7 +38,6 @@ internal static class Stains
     private static readonly Dictionary<IntPtr, Queue<GameObject>> _marks = new Dictionary<IntPtr, Queue<GameObject>>();
     private static readonly List<(GameObject go, float born)> _drops = new List<(GameObject, float)>();
     private static readonly List<(GameObject go, Material mat, float born)> _screen = new List<(GameObject, Material, float)>();
-    private static Material _stainMat;
     private static Material _screenMat;
 
     /// <summary>A blood mark on the body where it was hit, riding the bone; bigger for harder hits.</summary>
@@ -162,7 +161,7 @@ internal static class Stains
             {
                 // A drop every 0.3 to 1 s, so the drips don't fall in step.
                 b.NextDrip = now + UnityEngine.Random.Range(0.3f, 1f);
-                GameObject d = Blob("GorePlus_Drip", StainMat());
+                GameObject d = Blob("GorePlus_Drip", Blood.Mat);
                 d.transform.position = b.Source.transform.TransformPoint(b.DripPoint);
                 d.transform.localScale = Vector3.one * 0.008f;
                 _drops.Add((d, now));
@@ -229,7 +228,7 @@ internal static class Stains
     private static void Mark(Transform parent, Vector3 pos, Vector3 normal, float size)
     {
         if (normal.sqrMagnitude < 1e-4f) normal = Vector3.up;
-        GameObject m = Blob("GorePlus_Stain", StainMat());
+        GameObject m = Blob("GorePlus_Stain", Blood.Mat);
         m.transform.SetParent(parent, false);
         // 2 mm off the surface so the mark doesn't sink into the skin.
         m.transform.position = pos + normal.normalized * 0.002f;
@@ -260,15 +259,7 @@ internal static class Stains
         return go;
     }
 
-    /// <summary>The NPC's own lit blood once Flesh has it, so marks are lit like the skin; a plain one before.</summary>
-    private static Material StainMat()
-    {
-        if (Flesh.BloodMat != null) return Flesh.BloodMat;
-        if (_stainMat == null)
-            _stainMat = MakeMat("GorePlus_Stain", "Universal Render Pipeline/Lit", "Universal Render Pipeline/Unlit");
-        return _stainMat;
-    }
-
+    /// <summary>A plain blood material from the first of the shaders found; null with none.</summary>
     private static Material MakeMat(string name, params string[] shaders)
     {
         foreach (string s in shaders)
@@ -279,8 +270,6 @@ internal static class Stains
             m.name = name;
             m.hideFlags = HideFlags.DontUnloadUnusedAsset;
             m.color = BloodColor;
-            // Wet blood is glossy; shaders without the property ignore it.
-            if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", 0.9f);
             return m;
         }
         return null;
