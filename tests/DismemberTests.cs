@@ -46,6 +46,8 @@ public class DismemberTests
         Assert.Contains("GorePlus_Bone", Body.Kids("Elbow_L"));
         Assert.Contains("GorePlus_Cap", Body.Kids("Shoulder_L"));
         Assert.Contains("GorePlus_Bone", Body.Kids("Shoulder_L"));
+        Assert.Contains("GorePlus_Bleeder", Body.Kids("Shoulder_L"));
+        Assert.Contains("GorePlus_Stain", Body.Kids("Elbow_L"));
         Assert.Contains("[Audio] GorePlus_Crack", log);
         Assert.Contains("[Audio] GorePlus_Squelch", log);
     }
@@ -91,6 +93,7 @@ public class DismemberTests
         Body.Hits("Head_M:Blade:1.2");
         Assert.True(Body.Cut("Head_M"));
         Assert.True(Game.Puppet.isDead);
+        Assert.Equal(1, Body.Count("GorePlus_BloodPool"));
     }
 
     [Fact]
@@ -195,6 +198,9 @@ public class DismemberTests
         Assert.Equal(BehaviourPuppet.State.Unpinned, Game.Puppet.GetComponent<BehaviourPuppet>().state);
         Loader.Run(Settings.BleedOutSeconds.Value + 0.5f);
         Assert.True(Game.Puppet.isDead);
+        // One pool for the dead, however often it is hit after.
+        Body.Hits("Chest_M:Blunt:0.5:2");
+        Assert.Equal(1, Body.Count("GorePlus_BloodPool"));
     }
 
     [Theory]

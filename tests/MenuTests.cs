@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
+using MelonLoader;
 using Xunit;
 
 namespace GorePlus.Tests;
@@ -30,6 +31,13 @@ public class MenuTests
         Assert.Contains("Dismemberment = false", Cfg);
         Assert.Contains("BladeSeverFraction = 0.35", Cfg);
         Assert.Contains("GibCount = 17", Cfg);
+
+        Body.Hits("Spine_M:Blade:1");
+        Loader.Run(1f);
+        Assert.NotEqual(0, Body.Count("GorePlus_Splatter"));
+        El<FunctionElement>(null, "Clean up blood").Press();
+        Loader.Run(1.1f);
+        Assert.Equal(0, Body.Count("GorePlus_Splatter"));
     }
 
     [Fact]
