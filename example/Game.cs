@@ -2,7 +2,8 @@
 // (the mod, BoneLib and LabFusion), a scene is loaded with a floor, a wall, the player (a main camera,
 // two hands, a sword held in the right one) and one NPC in front of the player, the hits given as
 // arguments (Muscle:AttackType:damage, for example Elbow_L:Blade:2) go in through the NPC's TakeDamage,
-// a few seconds of frames run, and the mod's GorePlus_ objects in the scene are counted by name.
+// a few seconds of frames run, and the mod's GorePlus_ objects in the scene are counted by name, and the
+// scene's own objects that wear the mod's materials are named.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -39,6 +40,9 @@ public static class Game
         foreach (var g in UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.name.StartsWith("GorePlus_"))
                      .GroupBy(g => g.name).OrderBy(g => g.Key))
             Console.WriteLine($"  {g.Key}: {g.Count()}");
+        foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<Renderer>(true).Where(r => !r.name.StartsWith("GorePlus_")))
+            foreach (Material m in r.sharedMaterials.Where(m => m != null && m.name.StartsWith("GorePlus_")))
+                Console.WriteLine($"  {r.name} wears {m.name}");
     }
 
     /// <summary>The scene: floor, wall, the player at the origin looking along +Z, the NPC facing them 1 m away.</summary>
