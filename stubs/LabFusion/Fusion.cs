@@ -75,7 +75,6 @@ namespace LabFusion.Network.Serialization
 
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref ushort value);
         void SerializeValue(ref string value);
         void SerializeValue(ref float value);
@@ -87,7 +86,6 @@ namespace LabFusion.Network.Serialization
         private readonly MemoryStream _stream = new();
         private readonly BinaryWriter _w;
         public NetWriter() { _w = new BinaryWriter(_stream); }
-        public bool IsReader => false;
         public byte[] ToArray() { _w.Flush(); return _stream.ToArray(); }
         public void SerializeValue(ref ushort value) => _w.Write(value);
         public void SerializeValue(ref string value) { _w.Write(value != null); if (value != null) _w.Write(value); }
@@ -99,7 +97,6 @@ namespace LabFusion.Network.Serialization
     {
         private readonly BinaryReader _r;
         public NetReader(byte[] bytes) { _r = new BinaryReader(new MemoryStream(bytes)); }
-        public bool IsReader => true;
         public void SerializeValue(ref ushort value) => value = _r.ReadUInt16();
         public void SerializeValue(ref string value) => value = _r.ReadBoolean() ? _r.ReadString() : null;
         public void SerializeValue(ref float value) => value = _r.ReadSingle();

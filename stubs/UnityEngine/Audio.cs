@@ -30,12 +30,10 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public bool isPlaying { get; private set; }
         /// <summary>The sound device's part: says what plays, where and how loud.</summary>
         public void Play()
         {
-            isPlaying = clip != null;
-            if (isPlaying) System.Console.WriteLine($"[Audio] {clip.name} at {transform.position} volume {volume:0.00}");
+            if (clip != null) System.Console.WriteLine($"[Audio] {clip.name} at {transform.position} volume {volume:0.00}");
         }
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)

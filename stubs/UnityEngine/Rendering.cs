@@ -176,7 +176,6 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => _textures[n] = t;
         public Color GetColor(string n) => _colors.TryGetValue(n, out Color c) ? c : default;
         public void SetColor(string n, Color c) => _colors[n] = c;
-        public float GetFloat(string n) => _floats.TryGetValue(n, out float f) ? f : 0f;
         public void SetFloat(string n, float f) => _floats[n] = f;
         public void DisableKeyword(string k) => _keywords.Remove(k);
     }
@@ -198,7 +197,6 @@ namespace UnityEngine
             _pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
