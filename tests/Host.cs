@@ -67,6 +67,8 @@ public static class Host
         using Process p = Process.Start(start);
         string log = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        return (log, File.ReadAllText(cfgPath));
+        string after = File.ReadAllText(cfgPath);
+        Directory.Delete(dir, true);
+        return (log, after);
     }
 }

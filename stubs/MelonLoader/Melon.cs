@@ -125,7 +125,7 @@ namespace MelonLoader
                     if (e.Description != null) v.Comments.PrecedingComment = e.Description;
                     table.PutValue(e.Identifier, v);
                 }
-                _file.PutValue(cat.Identifier, table, true);
+                _file.PutValue(cat.Identifier, table);
             }
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
             File.WriteAllText(Path, _file.SerializedValue);
