@@ -12,15 +12,13 @@ public class BloodTests
     private static GameObject[] All(string name) =>
         Object.FindObjectsOfType<GameObject>(true).Where(g => g.name == name).ToArray();
 
-    private static int Count(string name) => All(name).Length;
-
     [Fact]
     public void J11_CutAndKillingBlowBleedSplatterTheFloorAndPoolUnderTheBody()
     {
         Host.NewScene();
         Host.Hit("Elbow_L", AttackType.Blade, 2f);
-        Assert.True(Count("GorePlus_BloodDrop") > 0);
-        Assert.True(Count("GorePlus_Bleeder") >= 2);
+        Assert.True(Body.Count("GorePlus_BloodDrop") > 0);
+        Assert.True(Body.Count("GorePlus_Bleeder") >= 2);
         Host.Hit("Spine_M", AttackType.Blade, 3f);
         Loader.Step();
         GameObject pool = Assert.Single(All("GorePlus_BloodPool"));
@@ -40,9 +38,9 @@ public class BloodTests
         var pos = new Vector3(0f, 1.4f, 0.9f);
         int Burst(float damage)
         {
-            int before = Count("GorePlus_BloodDrop");
+            int before = Body.Count("GorePlus_BloodDrop");
             Blood.Hit(pos, Vector3.forward, Vector3.back, damage);
-            return Count("GorePlus_BloodDrop") - before;
+            return Body.Count("GorePlus_BloodDrop") - before;
         }
         // 4 drops per point of damage x BloodAmount 2.
         Assert.Equal(8, Burst(1f));
@@ -62,28 +60,28 @@ public class BloodTests
         Settings.MaxSplatters.Value = 3;
         var at = new Vector3(0f, 1f, 0f);
         Blood.Splatter(at, Vector3.up, 0.3f);
-        Assert.Equal(0, Count("GorePlus_Splatter"));
+        Assert.Equal(0, Body.Count("GorePlus_Splatter"));
         Blood.Splatter(at, Vector3.forward, 0.3f);
         GameObject wall = Assert.Single(All("GorePlus_Splatter"));
         Assert.True(wall.transform.up == Vector3.back && Mathf.Abs(wall.transform.position.z - 2.4f) < 0.01f);
         Assert.Equal(0.3f, wall.transform.localScale.x, 3);
         for (int i = 0; i < 4; i++) Blood.Splatter(at, Vector3.down, 0.3f);
-        Assert.Equal(5, Count("GorePlus_Splatter"));
+        Assert.Equal(5, Body.Count("GorePlus_Splatter"));
         Loader.Run(1.1f);
-        Assert.Equal(3, Count("GorePlus_Splatter"));
+        Assert.Equal(3, Body.Count("GorePlus_Splatter"));
         Assert.True(wall == null);
 
         Settings.MaxSplatters.Value = 4;
         Settings.SplatterLifetime.Value = 1f;
         Blood.Splatter(at, Vector3.down, 0.3f);
         Loader.Run(0.9f);
-        Assert.Equal(4, Count("GorePlus_Splatter"));
+        Assert.Equal(4, Body.Count("GorePlus_Splatter"));
         Loader.Run(1.2f);
-        Assert.Equal(3, Count("GorePlus_Splatter"));
+        Assert.Equal(3, Body.Count("GorePlus_Splatter"));
 
         Settings.BloodSplatters.Value = false;
         Blood.Splatter(at, Vector3.down, 0.3f);
-        Assert.Equal(3, Count("GorePlus_Splatter"));
+        Assert.Equal(3, Body.Count("GorePlus_Splatter"));
     }
 
     [Fact]
@@ -96,20 +94,20 @@ public class BloodTests
         Blood.Stump(bone, bone.position, Vector3.right, 1f, -1f);
         Blood.Wound(bone, bone.position, Vector3.back, 1f);
         Blood.Stump(bone, bone.position, Vector3.right, 1f, 5f);
-        Assert.Equal(2, Count("GorePlus_Bleeder"));
+        Assert.Equal(2, Body.Count("GorePlus_Bleeder"));
         Loader.Run(0.45f);
-        Assert.True(Count("GorePlus_BloodDrop") > 0);
-        Assert.Equal(2, Count("GorePlus_Bleeder"));
+        Assert.True(Body.Count("GorePlus_BloodDrop") > 0);
+        Assert.Equal(2, Body.Count("GorePlus_Bleeder"));
         Loader.Run(0.1f);
         // The stump took StumpBleedSeconds; the wound of damage 1 drips on.
-        Assert.Equal(1, Count("GorePlus_Bleeder"));
+        Assert.Equal(1, Body.Count("GorePlus_Bleeder"));
 
         var gib = new GameObject("Gib");
         Blood.Stump(gib.transform, Vector3.one, Vector3.up, 1f, 5f);
         Object.Destroy(gib);
         Loader.Step();
         Blood.Stump(bone, bone.position, Vector3.right, 1f, 5f);
-        Assert.Equal(2, Count("GorePlus_Bleeder"));
+        Assert.Equal(2, Body.Count("GorePlus_Bleeder"));
     }
 
     [Theory]
@@ -123,14 +121,14 @@ public class BloodTests
         ((MelonPreferences_Entry<bool>)typeof(Settings).GetField(setting).GetValue(null)).Value = false;
         // Too light to sever or hang the arm: a wound only.
         Host.Hit("Elbow_L", AttackType.Blade, 0.5f);
-        int wounds = Count("GorePlus_Bleeder");
+        int wounds = Body.Count("GorePlus_Bleeder");
         Host.Hit("Spine_M", AttackType.Blade, 3f);
         Loader.Run(2f);
 
         Assert.Equal(setting is "Blood" or "WoundBleeding", wounds == 0);
-        Assert.Equal(setting is "Blood" or "BloodSplatters", Count("GorePlus_Splatter") == 0);
-        Assert.Equal(setting is "Blood" or "BloodPools", Count("GorePlus_BloodPool") == 0);
-        Assert.Equal(setting == "Blood", Count("GorePlus_Bleeder") + Count("GorePlus_BloodDrop") == 0);
+        Assert.Equal(setting is "Blood" or "BloodSplatters", Body.Count("GorePlus_Splatter") == 0);
+        Assert.Equal(setting is "Blood" or "BloodPools", Body.Count("GorePlus_BloodPool") == 0);
+        Assert.Equal(setting == "Blood", Body.Count("GorePlus_Bleeder") + Body.Count("GorePlus_BloodDrop") == 0);
     }
 
     [Fact]
@@ -139,12 +137,12 @@ public class BloodTests
         Host.NewScene();
         Host.Hit("Spine_M", AttackType.Blade, 3f);
         Loader.Run(1f);
-        Assert.True(Count("GorePlus_Splatter") > 0 && Count("GorePlus_Bleeder") > 0);
+        Assert.True(Body.Count("GorePlus_Splatter") > 0 && Body.Count("GorePlus_Bleeder") > 0);
 
         Blood.FadeAll();
-        Assert.Equal(0, Count("GorePlus_Bleeder") + Count("GorePlus_BloodDrop"));
+        Assert.Equal(0, Body.Count("GorePlus_Bleeder") + Body.Count("GorePlus_BloodDrop"));
         Assert.Single(All("GorePlus_BloodPool"));
         Loader.Run(2f);
-        Assert.Equal(0, Count("GorePlus_Splatter") + Count("GorePlus_BloodPool") + Count("GorePlus_BloodDrop"));
+        Assert.Equal(0, Body.Count("GorePlus_Splatter") + Body.Count("GorePlus_BloodPool") + Body.Count("GorePlus_BloodDrop"));
     }
 }

@@ -13,8 +13,6 @@ namespace GorePlus.Tests;
 
 public class StainsTests
 {
-    static int Count(string name) => Object.FindObjectsOfType<GameObject>(true).Count(g => g.name == name);
-
     static bool Bloody(Collider c) => c.GetComponent<Renderer>().sharedMaterial.name == "GorePlus_Bloody";
 
     /// <summary>A light blow on the chest struck with the given collider: it marks, but cuts nothing.</summary>
@@ -37,7 +35,7 @@ public class StainsTests
         Loader.Run(1.5f);
 
         Assert.True(Bloody(Game.Sword));
-        Assert.True(Count("GorePlus_Drip") > 0);
+        Assert.True(Body.Count("GorePlus_Drip") > 0);
         Assert.Contains(Game.Npc.GetComponentsInChildren<Transform>(true), t => t.name == "GorePlus_Stain");
         Assert.Contains(Game.Camera.GetComponentsInChildren<Transform>(true), t => t.name == "GorePlus_ScreenBlood");
     }
@@ -56,7 +54,7 @@ public class StainsTests
 
         var bloodied = Object.FindObjectsOfType<Renderer>(true).Where(r => r.sharedMaterial?.name == "GorePlus_Bloody");
         Assert.Equal(bloody ? new[] { attacker } : new string[0], bloodied.Select(r => r.name));
-        Assert.Equal(drips, Count("GorePlus_Drip") > 0);
+        Assert.Equal(drips, Body.Count("GorePlus_Drip") > 0);
     }
 
     [Fact]
@@ -78,7 +76,7 @@ public class StainsTests
         Assert.Same(clean, Game.Sword.GetComponent<Renderer>().sharedMaterial);
         Assert.Equal(colour, clean.color);
         Loader.Run(1f);
-        Assert.Equal(0, Count("GorePlus_Drip"));
+        Assert.Equal(0, Body.Count("GorePlus_Drip"));
     }
 
     [Theory]
@@ -94,10 +92,10 @@ public class StainsTests
 
         Host.Hit("Elbow_L", AttackType.Blade, 2f);
         Loader.Run(2f);
-        Assert.Equal(expected, Count("GorePlus_ScreenBlood") > 0);
+        Assert.Equal(expected, Body.Count("GorePlus_ScreenBlood") > 0);
         Assert.All(Game.Camera.GetComponentsInChildren<Renderer>(true), r => Assert.InRange(r.sharedMaterial.color.a, 0.3f, 0.9f));
         Loader.Run(4f);
-        Assert.Equal(0, Count("GorePlus_ScreenBlood"));
+        Assert.Equal(0, Body.Count("GorePlus_ScreenBlood"));
     }
 
     [Theory]
@@ -115,10 +113,10 @@ public class StainsTests
 
         var made = new Dictionary<string, bool>
         {
-            ["BodyBlood"] = Count("GorePlus_Stain") > 0,
-            ["WeaponBlood"] = Bloody(Game.Sword) || Count("GorePlus_Drip") > 0,
+            ["BodyBlood"] = Body.Count("GorePlus_Stain") > 0,
+            ["WeaponBlood"] = Bloody(Game.Sword) || Body.Count("GorePlus_Drip") > 0,
             ["HandBlood"] = Bloody(Game.RightHand),
-            ["ScreenBlood"] = Count("GorePlus_ScreenBlood") > 0,
+            ["ScreenBlood"] = Body.Count("GorePlus_ScreenBlood") > 0,
         };
         foreach (var kv in made) Assert.Equal(kv.Key != off, kv.Value);
     }
