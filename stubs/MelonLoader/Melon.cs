@@ -71,7 +71,6 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> entries = new();
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
 
         /// <summary>The entry takes the value the file already holds for it, else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string description = null)
@@ -109,7 +108,7 @@ namespace MelonLoader
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
         {
             MelonPreferences_Category cat = _categories.Find(c => c.Identifier == identifier);
-            if (cat == null) _categories.Add(cat = new MelonPreferences_Category { Identifier = identifier, DisplayName = display_name });
+            if (cat == null) _categories.Add(cat = new MelonPreferences_Category { Identifier = identifier });
             return cat;
         }
 
@@ -169,7 +168,7 @@ namespace MelonLoader
     /// </summary>
     public static class Loader
     {
-        public static readonly List<MelonMod> Mods = new();
+        private static readonly List<MelonMod> Mods = new();
         private static int _sceneIndex = -1;
 
         /// <summary>

@@ -235,8 +235,6 @@ namespace UnityEngine
 
         public bool IsChildOf(Transform t) => this == t || (_parent != null && _parent.IsChildOf(t));
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
