@@ -221,8 +221,8 @@ internal static class Flesh
             for (int s = 0; s < segments; s++)
             {
                 int a = r * cols + s, b = a + 1, c = a + cols, d = c + 1;
-                tris.Add(a); tris.Add(c); tris.Add(b);
-                tris.Add(b); tris.Add(c); tris.Add(d);
+                tris.Add(a); tris.Add(b); tris.Add(c);
+                tris.Add(b); tris.Add(d); tris.Add(c);
             }
         }
         var mesh = new Mesh();

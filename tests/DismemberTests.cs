@@ -46,6 +46,8 @@ public class DismemberTests
         Assert.Contains("GorePlus_Bone", Body.Kids("Elbow_L"));
         Assert.Contains("GorePlus_Cap", Body.Kids("Shoulder_L"));
         Assert.Contains("GorePlus_Bone", Body.Kids("Shoulder_L"));
+        Mesh dome = Body.M("Shoulder_L").transform.Cast<Transform>().First(t => t.name == "GorePlus_Cap").GetComponent<MeshFilter>().sharedMesh;
+        Assert.All(dome.vertices.Zip(dome.normals), v => Assert.True(Vector3.Dot(v.First, v.Second) >= 0f)); // faces outward
         Assert.Contains("GorePlus_Bleeder", Body.Kids("Shoulder_L"));
         Assert.Contains("GorePlus_Stain", Body.Kids("Elbow_L"));
         Assert.Contains("[Audio] GorePlus_Crack", log);
