@@ -1,4 +1,3 @@
-using System.Linq;
 using Example;
 using Il2CppSLZ.Marrow.Data;
 using MelonLoader;
@@ -9,9 +8,6 @@ namespace GorePlus.Tests;
 
 public class BloodTests
 {
-    private static GameObject[] All(string name) =>
-        Object.FindObjectsOfType<GameObject>(true).Where(g => g.name == name).ToArray();
-
     [Fact]
     public void J11_CutAndKillingBlowBleedSplatterTheFloorAndPoolUnderTheBody()
     {
@@ -21,11 +17,11 @@ public class BloodTests
         Assert.True(Body.Count("GorePlus_Bleeder") >= 2);
         Host.Hit("Spine_M", AttackType.Blade, 3f);
         Loader.Step();
-        GameObject pool = Assert.Single(All("GorePlus_BloodPool"));
+        GameObject pool = Assert.Single(Body.All("GorePlus_BloodPool"));
         float early = pool.transform.localScale.x;
         Loader.Run(3f);
 
-        Assert.Contains(All("GorePlus_Splatter"), s => Mathf.Abs(s.transform.position.y) < 0.01f && s.transform.up == Vector3.up);
+        Assert.Contains(Body.All("GorePlus_Splatter"), s => Mathf.Abs(s.transform.position.y) < 0.01f && s.transform.up == Vector3.up);
         Assert.True(Vector3.Distance(pool.transform.position, new Vector3(0f, 0f, 1f)) < 0.01f);
         Assert.True(pool.transform.localScale.x > early * 2f && pool.transform.localScale.x < 2.2f);
     }
@@ -62,7 +58,7 @@ public class BloodTests
         Blood.Splatter(at, Vector3.up, 0.3f);
         Assert.Equal(0, Body.Count("GorePlus_Splatter"));
         Blood.Splatter(at, Vector3.forward, 0.3f);
-        GameObject wall = Assert.Single(All("GorePlus_Splatter"));
+        GameObject wall = Assert.Single(Body.All("GorePlus_Splatter"));
         Assert.True(wall.transform.up == Vector3.back && Mathf.Abs(wall.transform.position.z - 2.4f) < 0.01f);
         Assert.Equal(0.3f, wall.transform.localScale.x, 3);
         for (int i = 0; i < 4; i++) Blood.Splatter(at, Vector3.down, 0.3f);
@@ -141,7 +137,7 @@ public class BloodTests
 
         Blood.FadeAll();
         Assert.Equal(0, Body.Count("GorePlus_Bleeder") + Body.Count("GorePlus_BloodDrop"));
-        Assert.Single(All("GorePlus_BloodPool"));
+        Assert.Single(Body.All("GorePlus_BloodPool"));
         Loader.Run(2f);
         Assert.Equal(0, Body.Count("GorePlus_Splatter") + Body.Count("GorePlus_BloodPool") + Body.Count("GorePlus_BloodDrop"));
     }

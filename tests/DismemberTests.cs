@@ -18,7 +18,8 @@ static class Body
     public static Muscle M(string name) => Game.Puppet.muscles.Single(m => m.name == name);
     public static bool Cut(string name) => M(name).transform.parent == null;
     public static string[] Kids(string name) => M(name).transform.Cast<Transform>().Select(t => t.name).ToArray();
-    public static int Count(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>(true).Count(g => g.name == name);
+    public static GameObject[] All(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.name == name).ToArray();
+    public static int Count(string name) => All(name).Length;
 
     public static string Hits(string hits) => Host.Log(() =>
     {
