@@ -970,8 +970,8 @@ namespace GorePlus
             if (makeLimb && adopted.Count > 0)
                 Core.Debug("Also cut helper bones on '" + smr.name + "': " + string.Join(", ", adopted));
 
-            bool keptAny = false;
-            bool lostAny = false;
+            bool hasSevered = false;
+            bool hasKept = false;
             Transform severedBone = null;
             Transform keptBone = null;
             float severedBestDist = float.MaxValue;
@@ -984,17 +984,17 @@ namespace GorePlus
                 float dist = (b.position - jointPos).sqrMagnitude;
                 if (sev[i])
                 {
-                    keptAny = true;
+                    hasSevered = true;
                     if (dist < severedBestDist) { severedBestDist = dist; severedBone = b; }
                 }
                 else
                 {
-                    lostAny = true;
+                    hasKept = true;
                     if (dist < keptBestDist) { keptBestDist = dist; keptBone = b; }
                 }
             }
 
-            if (!keptAny) return false;
+            if (!hasSevered) return false;
             // If a side has no bone, the severed side falls back to the passed bone, and the kept
             // side to the root bone or the renderer itself.
             if (severedBone == null) severedBone = physicsBone;
@@ -1003,7 +1003,7 @@ namespace GorePlus
 
             if (makeLimb) MakeLimbCopy(smr, bones, sev, severedBone, jointPos, physicsBone, keptBone);
 
-            if (lostAny)
+            if (hasKept)
             {
                 Transform proxy = MakeProxy(keptBone, jointPos);
                 Il2CppReferenceArray<Transform> newBones = new Il2CppReferenceArray<Transform>(n);
