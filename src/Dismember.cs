@@ -625,16 +625,16 @@ namespace GorePlus
             if (!_severedMuscles.Add(muscle.Pointer)) return false;
             _accumulated.Remove(muscle.Pointer);
 
-            Transform physicsBone = muscle.target;
-            Transform visualBone = muscle.transform;
-            if (physicsBone == null || visualBone == null) return false;
+            Transform targetBone = muscle.target;
+            Transform physicsBone = muscle.transform;
+            if (targetBone == null || physicsBone == null) return false;
 
             // SplitSkin matches these by name, so one set covers every skin's bone array.
             var severedNames = CollectSeveredBoneNames(pm, muscleIndex);
 
             ConfigurableJoint joint = null;
             if (muscle.marrowJoint != null) joint = muscle.marrowJoint._configurableJoint;
-            if (joint == null) joint = visualBone.GetComponent<ConfigurableJoint>();
+            if (joint == null) joint = physicsBone.GetComponent<ConfigurableJoint>();
             if (joint == null)
             {
                 Core.Log.Warning("No joint on " + muscle.name + ", can't sever.");
@@ -656,7 +656,7 @@ namespace GorePlus
                     if (lodZero && smrGrab.sharedMaterial != null) { Flesh.TryUseNpcShader(smrGrab.sharedMaterial); break; }
             }
 
-            Vector3 jointPos = visualBone.position;
+            Vector3 jointPos = physicsBone.position;
 
             // Everything else the game has mounted on this entity. Bone chains can share bones between
             // limbs, so each boundary joint needs to be able to tell which side is which.
@@ -673,7 +673,7 @@ namespace GorePlus
             {
                 // Only a LOD0 skin of a non-exploding cut gets a loose limb copy. LOD skins are
                 // only stumped, so the limb also disappears at distance.
-                if (SplitSkin(smr, severedSet, jointPos, visualBone, muscleNames, makeLimb: isLodZero && !explode))
+                if (SplitSkin(smr, severedSet, jointPos, physicsBone, muscleNames, makeLimb: isLodZero && !explode))
                 {
                     skinsTouched++;
                     if (isLodZero) severedCount++;
@@ -720,7 +720,7 @@ namespace GorePlus
             if (organic)
             {
                 if (explode) Sfx.Burst(jointPos); else { Sfx.Crack(jointPos); Sfx.Squelch(jointPos, 1f); }
-                Stains.MarkBloody(visualBone);
+                Stains.MarkBloody(physicsBone);
                 Stains.MarkBloody(proxyParent);
                 Stains.NearPlayer(jointPos, explode ? 1f : 0.7f);
             }
@@ -735,7 +735,7 @@ namespace GorePlus
             {
                 // An exploded part gets no limb copy (makeLimb was false), so its bone is hidden
                 // instead of left as a loose piece.
-                visualBone.gameObject.SetActive(false);
+                physicsBone.gameObject.SetActive(false);
                 if (organic)
                 {
                     Vector3 burstDir = hitDir.sqrMagnitude > 0.0001f ? hitDir.normalized : stumpDir;
@@ -756,7 +756,7 @@ namespace GorePlus
             }
             else
             {
-                Rigidbody rb = visualBone.GetComponent<Rigidbody>();
+                Rigidbody rb = physicsBone.GetComponent<Rigidbody>();
                 if (rb != null && hitDir.sqrMagnitude > 0.0001f)
                     rb.AddForce(hitDir.normalized * 2.5f, ForceMode.VelocityChange);
 
@@ -764,13 +764,13 @@ namespace GorePlus
                 {
                     // The loose piece's cap faces -stumpDir, so each cut face points out of its
                     // own part.
-                    Flesh.Cap(visualBone, jointPos, -stumpDir, radius, radius >= 0.1f ? 1.2f : 2.2f, true);
-                    Blood.Stump(visualBone, jointPos, -stumpDir, 0.6f, -1f);
+                    Flesh.Cap(physicsBone, jointPos, -stumpDir, radius, radius >= 0.1f ? 1.2f : 2.2f, true);
+                    Blood.Stump(physicsBone, jointPos, -stumpDir, 0.6f, -1f);
                     if (Settings.Blood.Value) Blood.Hit(jointPos, hitDir, stumpDir, 3f);
 
                     if (Settings.Organs.Value && muscle.props != null &&
                         muscle.props.group == Muscle.Group.Spine && proxyParent != null)
-                        Flesh.Organs(proxyParent, visualBone, jointPos, stumpDir);
+                        Flesh.Organs(proxyParent, physicsBone, jointPos, stumpDir);
                 }
             }
 
@@ -893,8 +893,8 @@ namespace GorePlus
         }
 
         /// <summary>
-        /// Every bone that serves the limb being removed: every transform inside the physics bone and
-        /// the visual bone of this muscle and of all the muscles below it.
+        /// Every bone that serves the limb being removed: every transform inside the target bone and
+        /// the physics bone of this muscle and of all the muscles below it.
         /// </summary>
         private static List<string> CollectSeveredBoneNames(PuppetMaster pm, int muscleIndex)
         {
