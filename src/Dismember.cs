@@ -1257,6 +1257,5 @@ namespace GorePlus
         private static readonly HashSet<IntPtr> _bledOut = new HashSet<IntPtr>();
         private static int _loggedHits;
         private static bool _litGrabbed;
-        private static float _nextLimpRefresh;
     }
 }
