@@ -10,7 +10,7 @@ namespace GorePlus;
 
 public class Core : MelonMod
 {
-    internal static MelonLoader.MelonLogger.Instance Log = null!;
+    internal static MelonLogger.Instance Log = null!;
 
     // Feature-scoped logger: gated on the localDebugLog setting, and per-feature-capped
     // so permanent diagnostics never spam the log. Any feature can add one-off tracing

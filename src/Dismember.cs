@@ -55,8 +55,7 @@ namespace GorePlus
 
             // Snap the wound onto the real body surface. Without this, a hit on the side of a torso or
             // a limb next to the body shows up floating in mid-air or jammed inside the bone.
-            Vector3 hitNormal;
-            SnapToBody(muscle.transform, ref pos, out hitNormal);
+            SnapToBody(muscle.transform, ref pos, out Vector3 hitNormal);
             // When snapping gave no normal, the attack's normal is used, then the reverse of the
             // hit direction.
             Vector3 outward = hitNormal.sqrMagnitude > 0.01f ? hitNormal
@@ -64,7 +63,7 @@ namespace GorePlus
 
             // The NPC's own shader has to be in hand before we split any skin, since the new skins we
             // create reference it too.
-            if (!Flesh.HasLit && health.isOrganic) GrabLitShader(pm);
+            if (!Flesh.HasLit && organic) GrabLitShader(pm);
 
             Core.Trace("hit", $"{muscle.name} type={type} dmg={damage:0.##} origin={attack.origin} " +
                               $"snapped={pos} collider={(attack.collider != null ? attack.collider.name : "null")}");
@@ -705,7 +704,7 @@ namespace GorePlus
                 // If the game's own removal throws, the joint is broken instead, and destroyed
                 // outright as a last resort, so the limb still comes free.
                 try { pm.KillJoint(joint); }
-                catch { UnityEngine.Object.Destroy(joint); }
+                catch { Object.Destroy(joint); }
             }
 
             // severedCount only counts LOD0 skins, so this warns when the visible mesh was never
