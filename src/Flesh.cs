@@ -87,10 +87,8 @@ internal static class Flesh
             Material bone = new Material(npcMaterial);
             bone.hideFlags = HideFlags.DontUnloadUnusedAsset;
             bone.name = "GorePlus_Bone";
-            Texture2D tex = MakeFleshTexture(128);
-            Texture2D boneTex = MakeSolid(new Color(0.93f, 0.88f, 0.78f));
-            Retexture(fill, tex, 0.75f);
-            Retexture(bone, boneTex, 0.3f);
+            Retexture(fill, MakeFleshTexture(128), 0.75f);
+            Retexture(bone, MakeSolid(new Color(0.93f, 0.88f, 0.78f)), 0.3f);
             _fleshMat = fill;
             _boneMat = bone;
             // From here BloodMat stops returning null.
@@ -432,10 +430,9 @@ internal static class Flesh
             if (_bloodMat == null)
             {
                 // tint a copy rather than touching the fill itself
-                Material m = new Material(_fleshMat);
-                m.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                m.name = "GorePlus_BloodBlob";
-                _bloodMat = m;
+                _bloodMat = new Material(_fleshMat);
+                _bloodMat.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                _bloodMat.name = "GorePlus_BloodBlob";
                 Retexture(_bloodMat, MakeSolid(new Color(0.3f, 0.01f, 0.012f)), 0.95f);
             }
             return _bloodMat;
